@@ -1,0 +1,270 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.IO;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Administration;
+
+namespace QuaviVan
+{
+    public class PreviewNote
+    {
+        public string NoteID = "";
+        public string Left = "";
+        public string Top = "";
+        public string Author = "";
+        public string Content = "";
+    }
+
+    public class NotesManager
+    {
+        public PreviewNote StringToNote(string sNote)
+        {
+            string[] parts = sNote.Split('^');
+            PreviewNote pn = new PreviewNote();
+            pn.NoteID = parts[0];
+            pn.Left = parts[1];
+            pn.Top = parts[2];
+            pn.Author = parts[3];
+            pn.Content = parts[4];
+            return pn;
+        }
+        public string NoteToString(PreviewNote note)
+        {
+            return note.NoteID + "^" + note.Left + "^" + note.Top + "^" + note.Author + "^" + note.Content;
+        }
+
+        public string NotesListToString(List<PreviewNote> notes)
+        {
+            string s = "";
+            foreach (var n in notes)
+            {
+                if (string.IsNullOrEmpty(n.Content))
+                    n.Content = " ";
+                if (s != "")
+                    s += "|";
+                s += NoteToString(n);
+            }
+            return s;
+        }
+
+        public List<PreviewNote> AddNote(string noteData, Guid siteID, Guid webID, Guid itemID)
+        {
+            List<PreviewNote> notes = ReadNotes(siteID, webID, itemID);
+
+            PreviewNote note = StringToNote(noteData);
+            int iNoteIndex = -1;
+            if (note.NoteID == "ntNew")
+                note.NoteID = "nt" + Guid.NewGuid().ToString();
+            else
+            {
+                for (int i = 0; i < notes.Count; i++)
+                {
+                    if (notes[i].NoteID == note.NoteID)
+                    {
+                        iNoteIndex = i;
+                        break;
+                    }
+                }
+            }
+            if (iNoteIndex < 0)
+                notes.Add(note);
+            else 
+                notes[iNoteIndex] = note;
+            string sNotesData = NotesListToString(notes);
+            SaveNotes(sNotesData, siteID, webID, itemID);
+            return notes;
+        }
+
+        public List<PreviewNote> DeleteNote(string noteID, Guid siteID, Guid webID, Guid itemID)
+        {
+            List<PreviewNote> notes = ReadNotes(siteID, webID, itemID);
+            int iNoteIndex = -1;
+            for (int i = 0; i < notes.Count; i++)
+            {
+                if (notes[i].NoteID == noteID)
+                {
+                    iNoteIndex = i;
+                    break;
+                }
+            }
+            if (iNoteIndex >= 0)
+                notes.RemoveAt(iNoteIndex);
+
+            if (notes.Count > 0)
+            {
+                string sNotesData = NotesListToString(notes);
+                SaveNotes(sNotesData, siteID, webID, itemID);
+            }
+            else 
+                RealDeleteNoteFile( siteID,  webID,  itemID);
+
+            return notes;
+        }
+
+        private void RealDeleteNoteFile(Guid siteID, Guid webID, Guid itemID)
+        {
+            try {
+                SPSecurity.RunWithElevatedPrivileges(delegate ()
+                {
+                    using (SPSite site = new SPSite(siteID))
+                    {
+                        using (SPWeb web = site.OpenWeb(webID))
+                        {
+                            web.AllowUnsafeUpdates = true;
+                            SPList historyList = web.Lists.TryGetList("Lorlevo Notes List");
+                            if (historyList != null)
+                            {
+                                EventFiringHandler efh = new EventFiringHandler();
+                                efh.DisableHandleEventFiring();
+                                try
+                                {
+                                    SPFolder notesFolder = historyList.RootFolder;
+                                    string serverRelativeUrl = notesFolder.ServerRelativeUrl;
+                                    if (!serverRelativeUrl.EndsWith("/"))
+                                        serverRelativeUrl += "/";
+                                    serverRelativeUrl += itemID.ToString() + ".ntf";
+                                    object existing = null;
+                                    try
+                                    {
+                                        existing = web.GetFileOrFolderObject(serverRelativeUrl);
+                                    }
+                                    catch { }
+                                    if (existing != null && (existing is SPFile) && (existing as SPFile).Exists)
+                                    {
+                                        SPFile notesFile = ((SPFile)existing);
+                                        notesFile.Item.Delete();
+                                    }
+                                }
+                                finally
+                                {
+                                    efh.EnableHandleEventFiring();
+                                }
+                            }
+                        }
+                    }
+                });
+            }
+            catch { }
+        }
+
+        private void SaveNotes(string sContent, Guid siteID, Guid webID, Guid itemID)
+        {
+            SPSecurity.RunWithElevatedPrivileges(delegate ()
+            {
+                using (SPSite site = new SPSite(siteID))
+                {
+                    using (SPWeb web = site.OpenWeb(webID))
+                    {
+                        web.AllowUnsafeUpdates = true;
+                        SPList historyList = web.Lists.TryGetList("Lorlevo Notes List");
+                        if (historyList == null)
+                        {
+                            EventFiringHandler efh = new EventFiringHandler();
+                            efh.DisableHandleEventFiring();
+                            try
+                            {
+                                Guid listID = web.Lists.Add("Lorlevo Notes List", "Lorlevo Notes List", SPListTemplateType.DocumentLibrary);
+                                historyList = web.Lists[listID];
+                                historyList.Hidden = true;
+                                historyList.Update();
+                            }
+                            finally
+                            {
+                                efh.EnableHandleEventFiring();
+                            }
+                        }
+                        EventFiringHandler efh1 = new EventFiringHandler();
+                        efh1.DisableHandleEventFiring();
+                        try
+                        {
+                            SPFolder notesFolder = historyList.RootFolder;
+                            string serverRelativeUrl = notesFolder.ServerRelativeUrl;
+                            if (!serverRelativeUrl.EndsWith("/"))
+                                serverRelativeUrl += "/";
+                            serverRelativeUrl += itemID.ToString() + ".ntf";
+                            MemoryStream ms = new MemoryStream();
+                            CryptoPreview cw = new CryptoPreview(itemID.ToString(), siteID.ToString());
+                            cw.EncryptSting(sContent, ms);
+                            ms.Position = 0;
+                            SPFile notesFile = notesFolder.Files.Add(serverRelativeUrl, ms, true);
+                            ms.Close();
+                        }
+                        finally
+                        {
+                            efh1.EnableHandleEventFiring();
+                        }
+                    }
+                }
+            });
+        }
+
+        public List<PreviewNote> ReadNotes(Guid siteID, Guid webID, Guid itemID)
+        {
+            List<PreviewNote> res = new List<PreviewNote>();
+            try {
+                SPSecurity.RunWithElevatedPrivileges(delegate ()
+                {
+                    using (SPSite site = new SPSite(siteID))
+                    {
+                        using (SPWeb web = site.OpenWeb(webID))
+                        {
+                            SPList historyList = web.Lists.TryGetList("Lorlevo Notes List");
+                            if (historyList != null)
+                            {
+                                SPFolder histFolder = historyList.RootFolder;
+                                string serverRelativeUrl = histFolder.ServerRelativeUrl;
+                                if (!serverRelativeUrl.EndsWith("/"))
+                                    serverRelativeUrl += "/";
+                                serverRelativeUrl += itemID.ToString() + ".ntf";
+                                object existing = null;
+                                try {
+                                    existing = web.GetFileOrFolderObject(serverRelativeUrl);
+                                }
+                                catch { }
+                                if (existing != null && (existing is SPFile) && (existing as SPFile).Exists)
+                                {
+                                    SPFile histFile = existing as SPFile;
+                                    Stream inp = histFile.OpenBinaryStream(SPOpenBinaryOptions.SkipVirusScan);
+                                    CryptoPreview cw = new CryptoPreview(itemID.ToString(), siteID.ToString());
+                                    string sContent = cw.DecryptString(inp);
+                                    inp.Close();
+                                    if (!string.IsNullOrEmpty(sContent)) {
+                                        if (!sContent.Contains("^"))
+                                        {
+                                            PreviewNote pn1 = new PreviewNote();
+                                            res.Add(pn1);
+                                            pn1.NoteID = "ntOld";
+                                            pn1.Content = sContent;
+                                            SPListItem itm = histFile.Item;
+                                            SPField fdN = itm.Fields.GetFieldByInternalName("RealAuthor");
+                                            SPField fdD = itm.Fields.GetFieldByInternalName("Modified");
+                                            pn1.Author = fdN.GetFieldValueAsText(itm[fdN.Id]) + ", " + fdD.GetFieldValueAsText(itm[fdD.Id]);
+                                        }
+                                        else
+                                        {
+                                            string[] all = sContent.Split('|');
+                                            foreach (string waste in all)
+                                            {
+                                                var wasteParts = waste.Split('^');
+                                                PreviewNote pn1 = new PreviewNote();
+                                                res.Add(pn1);
+                                                pn1.NoteID = wasteParts[0];
+                                                pn1.Left = wasteParts[1];
+                                                pn1.Top = wasteParts[2];
+                                                pn1.Author = wasteParts[3];
+                                                pn1.Content = wasteParts[4];
+                                            }
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                    }
+                });
+            }
+            catch { }
+            return res;
+        }
+    }
+}
