@@ -1,0 +1,14 @@
+namespace docPreviewConfigurator
+{
+    /// <summary>
+    /// Search property sets; Settings gives each its GUID and crawled property prefix.
+    /// </summary>
+    public enum PropertySet
+    {
+        Basic,
+        Mail,
+        Office,
+        People,
+        SharePoint
+    }
+}
