@@ -1,5 +1,4 @@
 using System;
-using GemBox.Spreadsheet;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Serialization;
@@ -14,7 +13,6 @@ using System.Net.Mime;
 using System.ServiceModel.Syndication;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.Office.Word.Server.Conversions;
-using Spire.Presentation;
 using System.Drawing;
 
 
