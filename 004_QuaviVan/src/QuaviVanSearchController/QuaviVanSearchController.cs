@@ -237,7 +237,7 @@ namespace QuaviVan.QuaviVanSearchController
             </tr>
             <tr>
               <td>
-                <xsl:variable name=""wspreview"" select=""websiopreview""/>
+                <xsl:variable name=""wspreview"" select=""lorlevopreview""/>
                 <xsl:choose>
                   <xsl:when test=""$wspreview = ''"">
                     <img border=""0"" src=""/_layouts/images/blank16.gif""/>
