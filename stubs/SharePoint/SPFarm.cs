@@ -225,11 +225,6 @@ namespace Microsoft.SharePoint.Administration
     {
         private List<SPWebApplication> m_lstApps = new List<SPWebApplication>();
 
-        public int Count
-        {
-            get { return m_lstApps.Count; }
-        }
-
         /// <summary>
         /// Stand-in for creating a web application: one zone, at the given URL.
         /// </summary>
@@ -395,11 +390,6 @@ namespace Microsoft.SharePoint.Administration
                 }
                 return m_lstJobs;
             }
-        }
-
-        public int Count
-        {
-            get { return Jobs.Count; }
         }
 
         internal void Store(SPJobDefinition oJob)

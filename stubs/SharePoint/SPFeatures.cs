@@ -151,11 +151,6 @@ namespace Microsoft.SharePoint
             m_oSite = oSite;
         }
 
-        public SPFeatureDefinition Definition
-        {
-            get { return m_oDefinition; }
-        }
-
         public Guid DefinitionId
         {
             get { return m_oDefinition.Id; }
@@ -170,7 +165,7 @@ namespace Microsoft.SharePoint
         }
     }
 
-    public class SPFeatureCollection : IEnumerable<SPFeature>
+    public class SPFeatureCollection
     {
         private SPSiteData m_oSite;
 
@@ -226,16 +221,6 @@ namespace Microsoft.SharePoint
             m_oSite.Features.RemoveAll(f => f.DefinitionId == featureId);
             m_oSite.Receivers.RemoveAll(r => r.FeatureId == featureId);
             SPFarm.Save();
-        }
-
-        public IEnumerator<SPFeature> GetEnumerator()
-        {
-            return m_oSite.Features.ToList().GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
         }
     }
 

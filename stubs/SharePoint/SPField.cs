@@ -557,11 +557,6 @@ namespace Microsoft.SharePoint
         // Names deleted since the content type was last updated.
         internal List<string> Deleted = new List<string>();
 
-        public int Count
-        {
-            get { return m_lstLinks.Count; }
-        }
-
         /// <summary>
         /// Null when there is no link to that field.
         /// </summary>

@@ -97,7 +97,6 @@ namespace Microsoft.SharePoint
         public string Title
         {
             get { return m_sTitle; }
-            set { m_sTitle = value; }
         }
 
         public bool Hidden { get; set; }
@@ -171,7 +170,7 @@ namespace Microsoft.SharePoint
         {
             XmlDocument xd = new XmlDocument();
             XmlElement xeWhere = null;
-            int iRowLimit = (int)query.RowLimit;
+            int iRowLimit = 0;
             if (!string.IsNullOrEmpty(query.ViewXml))
             {
                 xd.LoadXml(query.ViewXml);
@@ -541,11 +540,6 @@ namespace Microsoft.SharePoint
             m_sPagingInfo = pagingInfo;
         }
 
-        public string PagingInfo
-        {
-            get { return m_sPagingInfo; }
-        }
-
         internal int LastId
         {
             get { return int.Parse(System.Web.HttpUtility.ParseQueryString(m_sPagingInfo)["p_ID"] ?? "0"); }
@@ -559,8 +553,6 @@ namespace Microsoft.SharePoint
         public string ViewXml { get; set; }
 
         public string ViewAttributes { get; set; }
-
-        public uint RowLimit { get; set; }
 
         public SPListItemCollectionPosition ListItemCollectionPosition { get; set; }
     }
@@ -580,11 +572,6 @@ namespace Microsoft.SharePoint
         public string ServerRelativeUrl
         {
             get { return m_sServerRelativeUrl; }
-        }
-
-        public string Name
-        {
-            get { return m_sServerRelativeUrl.Substring(m_sServerRelativeUrl.LastIndexOf('/') + 1); }
         }
 
         public SPFileCollection Files
@@ -646,11 +633,6 @@ namespace Microsoft.SharePoint
         public Stream OpenBinaryStream(SPOpenBinaryOptions openOptions)
         {
             return new MemoryStream(m_abContent, false);
-        }
-
-        public void Delete()
-        {
-            m_oItem.Delete();
         }
     }
 
@@ -739,11 +721,6 @@ namespace Microsoft.SharePoint
         internal SPViewFieldCollection(string[] names)
         {
             m_lstNames = names.ToList();
-        }
-
-        public int Count
-        {
-            get { return m_lstNames.Count; }
         }
 
         public string this[int index]

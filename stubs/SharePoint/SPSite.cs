@@ -132,11 +132,6 @@ namespace Microsoft.SharePoint
             get { return new Uri(m_oData.Url); }
         }
 
-        public SPWebApplication WebApplication
-        {
-            get { return m_oData.WebApplication; }
-        }
-
         public SPContentDatabase ContentDatabase
         {
             get { return null; }
@@ -200,11 +195,6 @@ namespace Microsoft.SharePoint
         internal SPSiteCollection(SPWebApplication oApp)
         {
             m_oApp = oApp;
-        }
-
-        public int Count
-        {
-            get { return m_oApp.SiteData.Count; }
         }
 
         /// <summary>
@@ -289,7 +279,6 @@ namespace Microsoft.SharePoint
         public string Title
         {
             get { return m_sTitle; }
-            set { m_sTitle = value; }
         }
 
         public string ServerRelativeUrl
@@ -456,11 +445,6 @@ namespace Microsoft.SharePoint
         {
             m_lstWebs = lstWebs;
             m_oParentWeb = oParentWeb;
-        }
-
-        public int Count
-        {
-            get { return m_lstWebs.Count; }
         }
 
         /// <summary>
