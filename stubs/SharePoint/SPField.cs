@@ -253,15 +253,16 @@ namespace Microsoft.SharePoint
     public class SPFieldCollection : IEnumerable
     {
         private SPWeb m_oWeb;
-        private SPList m_oList;
         private List<string> m_lstSchemas = new List<string>();
         [NonSerialized]
         private List<SPField> m_lstFields;
 
-        internal SPFieldCollection(SPWeb oWeb, SPList oList)
+        /// <summary>
+        /// The site columns of a web, or (without a web) the fields of a list.
+        /// </summary>
+        internal SPFieldCollection(SPWeb oWeb)
         {
             m_oWeb = oWeb;
-            m_oList = oList;
             m_lstFields = new List<SPField>();
         }
 

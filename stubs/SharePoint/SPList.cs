@@ -72,7 +72,7 @@ namespace Microsoft.SharePoint
             bool bLibrary = eTemplate == SPListTemplateType.DocumentLibrary;
             string sUrlName = new string(sTitle.Where(char.IsLetterOrDigit).ToArray());
             m_oRootFolder = new SPFolder(this, SPUrl.Combine(oWeb.ServerRelativeUrl, bLibrary ? sUrlName : "Lists/" + sUrlName));
-            m_oFields = new SPFieldCollection(null, this);
+            m_oFields = new SPFieldCollection((SPWeb)null);
             m_oFields.AddBuiltIn("<Field ID=\"{fa564e0f-0c70-4ab9-b863-0177e6ddd247}\" Type=\"Text\" Name=\"Title\" StaticName=\"Title\" DisplayName=\"Title\" />");
             m_oFields.AddBuiltIn("<Field ID=\"{1d22ea11-1e32-424e-89ab-9fedbadb6ce1}\" Type=\"Counter\" Name=\"ID\" StaticName=\"ID\" DisplayName=\"ID\" ReadOnly=\"TRUE\" />");
             m_oFields.AddBuiltIn("<Field ID=\"{8c06beca-0777-48f7-91c7-6da68bc07b69}\" Type=\"DateTime\" Name=\"Created\" StaticName=\"Created\" DisplayName=\"Created\" ReadOnly=\"TRUE\" />");
@@ -83,10 +83,10 @@ namespace Microsoft.SharePoint
             {
                 m_oFields.AddBuiltIn("<Field ID=\"{8553196d-ec8d-4564-9861-3dbe931050c8}\" Type=\"File\" Name=\"FileLeafRef\" StaticName=\"FileLeafRef\" DisplayName=\"Name\" Required=\"TRUE\" />");
                 m_oFields.AddBuiltIn("<Field ID=\"{081c6e4c-5c14-4f20-b23e-1a71ceb6a67c}\" Type=\"Computed\" Name=\"DocIcon\" StaticName=\"DocIcon\" DisplayName=\"Type\" ReadOnly=\"TRUE\" />");
-                m_lstViews.Add(new SPView(this, "All Documents", "HTML", "DocIcon", "FileLeafRef", "Modified"));
+                m_lstViews.Add(new SPView("All Documents", "HTML", "DocIcon", "FileLeafRef", "Modified"));
             }
             else
-                m_lstViews.Add(new SPView(this, "All Items", "HTML", "Title"));
+                m_lstViews.Add(new SPView("All Items", "HTML", "Title"));
         }
 
         public Guid ID
@@ -135,7 +135,7 @@ namespace Microsoft.SharePoint
 
         public SPViewCollection Views
         {
-            get { return new SPViewCollection(this, m_lstViews); }
+            get { return new SPViewCollection(m_lstViews); }
         }
 
         public SPView DefaultView
@@ -674,14 +674,12 @@ namespace Microsoft.SharePoint
     [Serializable]
     public class SPView
     {
-        private SPList m_oList;
         private string m_sTitle;
         private string m_sType;
         private SPViewFieldCollection m_oViewFields;
 
-        internal SPView(SPList oList, string sTitle, string sType, params string[] viewFields)
+        internal SPView(string sTitle, string sType, params string[] viewFields)
         {
-            m_oList = oList;
             m_sTitle = sTitle;
             m_sType = sType;
             m_oViewFields = new SPViewFieldCollection(viewFields);
@@ -763,12 +761,10 @@ namespace Microsoft.SharePoint
             Grid
         }
 
-        private SPList m_oList;
         private List<SPView> m_lstViews;
 
-        internal SPViewCollection(SPList oList, List<SPView> lstViews)
+        internal SPViewCollection(List<SPView> lstViews)
         {
-            m_oList = oList;
             m_lstViews = lstViews;
         }
 
@@ -784,7 +780,7 @@ namespace Microsoft.SharePoint
 
         public SPView Add(string strViewName, StringCollection strCollViewFields, string strQuery, uint iRowLimit, bool bPaged, bool bMakeViewDefault, SPViewType type, bool bPersonalView)
         {
-            SPView oView = new SPView(m_oList, strViewName, type.ToString().ToUpperInvariant(), strCollViewFields.Cast<string>().ToArray());
+            SPView oView = new SPView(strViewName, type.ToString().ToUpperInvariant(), strCollViewFields.Cast<string>().ToArray());
             m_lstViews.Insert(bMakeViewDefault ? 0 : m_lstViews.Count, oView);
             SPFarm.Save();
             return oView;

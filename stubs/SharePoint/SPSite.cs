@@ -107,11 +107,6 @@ namespace Microsoft.SharePoint
             m_oData = oData;
         }
 
-        internal SPSiteData Data
-        {
-            get { return m_oData; }
-        }
-
         public Guid ID
         {
             get { return m_oData.ID; }
@@ -245,7 +240,7 @@ namespace Microsoft.SharePoint
             m_sServerRelativeUrl = sServerRelativeUrl;
             m_sTitle = sTitle;
             m_iLanguage = iLanguage;
-            m_oFields = new SPFieldCollection(this, null);
+            m_oFields = new SPFieldCollection(this);
             m_oContentTypes = new SPContentTypeCollection();
             if (oParentWeb == null)
             {
