@@ -51,5 +51,22 @@ namespace docPreview.Tests
             Assert.False(oFile.Exists);
             Assert.Empty(oNotes.ReadNotes(gSite, gWeb, gItem));
         }
+
+        [Fact]
+        public void NotesKeepSeparatorsInTheirTextAndAnUnreadableNotesFileIsNotOverwritten()
+        {
+            NotesManager oNotes = new NotesManager();
+            Guid gSite = Site.ID, gWeb = Site.RootWeb.ID, gItem = Upload(Documents, "report.docx").UniqueId;
+
+            oNotes.AddNote(oNotes.NoteToString(new PreviewNote { NoteID = "ntNew", Left = "1", Top = "2", Author = "Anna", Content = "50% | a^b" }), gSite, gWeb, gItem);
+            oNotes.AddNote("ntNew^3^4^Ben^Second note", gSite, gWeb, gItem);
+            Assert.Equal(new[] { "50% | a^b", "Second note" }, oNotes.ReadNotes(gSite, gWeb, gItem).Select(n => n.Content));
+
+            SPList oNotesList = Site.RootWeb.Lists.TryGetList("Lorlevo Notes List");
+            SPFile oFile = Upload(oNotesList, gItem + ".ntf", "not encrypted");
+            Assert.Throws<ApplicationException>(() => oNotes.AddNote("ntNew^5^6^Anna^Third note", gSite, gWeb, gItem));
+            Assert.Throws<ApplicationException>(() => oNotes.DeleteNote("ntUnknown", gSite, gWeb, gItem));
+            Assert.Equal("not encrypted", Encoding.UTF8.GetString(oFile.OpenBinary()));
+        }
     }
 }

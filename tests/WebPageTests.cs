@@ -228,10 +228,12 @@ namespace docPreview.Tests
         {
             WebServerFixture.Response oDocument = m_oServer.Get(cn_Layouts + "searchpreview.aspx?src=" + Uri.EscapeDataString(m_oServer.Url + "/Documents/report.docx") + "&sz=2");
             WebServerFixture.Response oNoSource = m_oServer.Get(cn_Layouts + "searchpreview.aspx");
+            WebServerFixture.Response oNoPreview = m_oServer.Get(cn_Layouts + "searchpreview.aspx?src=" + Uri.EscapeDataString(m_oServer.Url + "/hebrew/Documents/hebrew.docx"));
 
             Assert.Equal(302, oDocument.Status);
             Assert.Equal(m_oServer.Url + cn_Layouts + FrameQuery(m_oServer.DocumentId, m_oServer.WebId) + "&sz=2", oDocument.Location);
             Assert.EndsWith(cn_Layouts + "previewframe.aspx", oNoSource.Location);
+            Assert.EndsWith(cn_Layouts + "previewframe.aspx", oNoPreview.Location);
         }
 
         [Fact]
@@ -255,6 +257,24 @@ namespace docPreview.Tests
 
             Assert.Matches("<form [^>]*dir=\"rtl\"", m_oServer.Get(cn_Layouts + FrameQuery(m_oServer.HebrewDocumentId, m_oServer.HebrewWebId)).Body);
             Assert.Contains("src=\"/_layouts/15/images/blank16.gif\"", m_oServer.Get(cn_Layouts + "previewframe.aspx").Body);
+        }
+
+        [Fact]
+        public void PreviewFrameOfAMovedWebAddsStickersUnderTheWebsNewIds()
+        {
+            // The web's record in the Webs list, under the IDs it had before it was moved here.
+            Guid gOldSite = Guid.NewGuid(), gOldWeb = Guid.NewGuid();
+            SPListItem oMoved = new PreviewCommon().CreateWebsDataList(new SPSite(m_oServer.Url)).Items.Add();
+            oMoved["WebURL"] = "/hebrew";
+            oMoved["WebID"] = gOldWeb.ToString();
+            oMoved["SiteID"] = gOldSite.ToString();
+            oMoved.Update();
+
+            string sPath = cn_Layouts + "previewframe.aspx?ID=" + m_oServer.HebrewDocumentId + "&WebID=" + gOldWeb + "&SiteID=" + gOldSite;
+            string sAdded = m_oServer.PostBack(sPath, m_oServer.Get(sPath).Body, "btnCreateNote", new Dictionary<string, string> { { "tbNote", "ntNew^10^10^Anna^Moved" } }).Body;
+
+            Assert.Equal("", WebServerFixture.InputValue(sAdded, "tbError"));
+            Assert.EndsWith("^Anna^Moved", WebServerFixture.InputValue(sAdded, "tbNote"));
         }
 
         [Fact]

@@ -49,7 +49,7 @@ namespace docPreviewCompleter
         #region AddFullPermissionsOnFolderForUser
         public static string AddFullPermissionsOnFolderForUser(string p_strPath)
         {
-            SecurityIdentifier objSI = new SecurityIdentifier("S-1-1-0");
+            SecurityIdentifier objSI = new SecurityIdentifier("S-1-5-32-568"); //IIS_IUSRS: the worker processes, not every local user.
 
             try
             {

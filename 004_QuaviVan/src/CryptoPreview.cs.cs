@@ -18,19 +18,21 @@ namespace QuaviVan
         public void DecryptFile(string filePath, string destPath)
         {
             Rfc2898DeriveBytes DeriveBytes = new Rfc2898DeriveBytes(password, saltValue, iterations);
-            FileStream inFile = new FileStream(filePath, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
             RijndaelManaged RM = new RijndaelManaged();
-            CryptoStream encStream = new CryptoStream(inFile, RM.CreateDecryptor(DeriveBytes.GetBytes(32), DeriveBytes.GetBytes(16)), CryptoStreamMode.Read);
-            FileStream outFile = new FileStream(destPath, FileMode.Create);
-            int data;
-            while ((data = encStream.ReadByte()) != -1)
-                outFile.WriteByte((byte)data);
+            using (FileStream inFile = new FileStream(filePath, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite))
+            using (CryptoStream encStream = new CryptoStream(inFile, RM.CreateDecryptor(DeriveBytes.GetBytes(32), DeriveBytes.GetBytes(16)), CryptoStreamMode.Read))
+            using (FileStream outFile = new FileStream(destPath, FileMode.Create))
+            {
+                int data;
+                while ((data = encStream.ReadByte()) != -1)
+                    outFile.WriteByte((byte)data);
 
-            outFile.Flush();
-            outFile.Close();
+                outFile.Flush();
+                outFile.Close();
 
-            encStream.Close();
-            inFile.Close();
+                encStream.Close();
+                inFile.Close();
+            }
         }
 
         public void DecryptStream(Stream inStream, Stream outStream)
@@ -87,16 +89,18 @@ namespace QuaviVan
         public void EncryptFile(string filePath, string destPath)
         {
             Rfc2898DeriveBytes DeriveBytes = new Rfc2898DeriveBytes(password, saltValue, iterations);
-            FileStream outFile = new FileStream(destPath, FileMode.Create);
             RijndaelManaged RM = new RijndaelManaged();
-            CryptoStream encStream = new CryptoStream(outFile, RM.CreateEncryptor(DeriveBytes.GetBytes(32), DeriveBytes.GetBytes(16)), CryptoStreamMode.Write);
-            FileStream inFile = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
-            int data;
-            while ((data = inFile.ReadByte()) != -1)
-                encStream.WriteByte((byte)data);
-            inFile.Close();
-            encStream.Close();
-            outFile.Close();
+            using (FileStream outFile = new FileStream(destPath, FileMode.Create))
+            using (CryptoStream encStream = new CryptoStream(outFile, RM.CreateEncryptor(DeriveBytes.GetBytes(32), DeriveBytes.GetBytes(16)), CryptoStreamMode.Write))
+            using (FileStream inFile = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                int data;
+                while ((data = inFile.ReadByte()) != -1)
+                    encStream.WriteByte((byte)data);
+                inFile.Close();
+                encStream.Close();
+                outFile.Close();
+            }
         }
     }
 }

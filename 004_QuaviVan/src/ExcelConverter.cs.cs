@@ -23,10 +23,12 @@ namespace QuaviVan
             string fileName = temporaryPath + "\\" + itm.Name;
             try {
                 byte[] fileArray = itm.File.OpenBinary();
-                System.IO.FileStream outs = System.IO.File.Create(fileName);
-                outs.Write(fileArray, 0, fileArray.Length);
-                outs.Flush();
-                outs.Close();
+                using (System.IO.FileStream outs = System.IO.File.Create(fileName))
+                {
+                    outs.Write(fileArray, 0, fileArray.Length);
+                    outs.Flush();
+                    outs.Close();
+                }
             }
             catch (Exception readEx) {
                 globfunc.WriteToLog(iLogLevel, "ConvertExcelToHTML: Cannot read converted item: " + itm.Name + "  Will try at the next run: " + readEx.Message, false);
@@ -42,7 +44,7 @@ namespace QuaviVan
             ExcelFile ef = new ExcelFile();
             try {
 
-                switch (ex)
+                switch (ex.ToLower())
                 {
                     case ".csv": ef.LoadCsv(fileName, GemBox.Spreadsheet.CsvType.CommaDelimited); break;
                     case ".xlsx": ef.LoadXlsx(fileName, XlsxOptions.None); break;

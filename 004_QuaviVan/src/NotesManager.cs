@@ -26,12 +26,23 @@ namespace QuaviVan
             pn.Left = parts[1];
             pn.Top = parts[2];
             pn.Author = parts[3];
-            pn.Content = parts[4];
+            pn.Content = UnescapeSeparators(parts[4]);
             return pn;
         }
         public string NoteToString(PreviewNote note)
         {
-            return note.NoteID + "^" + note.Left + "^" + note.Top + "^" + note.Author + "^" + note.Content;
+            return note.NoteID + "^" + note.Left + "^" + note.Top + "^" + note.Author + "^" + EscapeSeparators(note.Content);
+        }
+
+        // The text travels as %25, %5E and %7C for %, ^ and |, so that it cannot split a note.
+        private static string EscapeSeparators(string sText)
+        {
+            return sText.Replace("%", "%25").Replace("^", "%5E").Replace("|", "%7C");
+        }
+
+        private static string UnescapeSeparators(string sText)
+        {
+            return sText.Replace("%7C", "|").Replace("%5E", "^").Replace("%25", "%");
         }
 
         public string NotesListToString(List<PreviewNote> notes)
@@ -145,7 +156,10 @@ namespace QuaviVan
                     }
                 });
             }
-            catch { }
+            catch (Exception Ex)
+            {
+                throw new ApplicationException("The notes file cannot be deleted: " + Ex.Message, Ex);
+            }
         }
 
         private void SaveNotes(string sContent, Guid siteID, Guid webID, Guid itemID)
@@ -253,7 +267,7 @@ namespace QuaviVan
                                                 pn1.Left = wasteParts[1];
                                                 pn1.Top = wasteParts[2];
                                                 pn1.Author = wasteParts[3];
-                                                pn1.Content = wasteParts[4];
+                                                pn1.Content = UnescapeSeparators(wasteParts[4]);
                                             }
                                         }
                                     }
@@ -263,7 +277,11 @@ namespace QuaviVan
                     }
                 });
             }
-            catch { }
+            catch (Exception Ex)
+            {
+                // A partial list would be saved over the notes file by AddNote and DeleteNote.
+                throw new ApplicationException("The notes cannot be read: " + Ex.Message, Ex);
+            }
             return res;
         }
     }

@@ -206,9 +206,8 @@ namespace QuaviVan
         {
             SPList list = null;
 
-            // site.RootWeb is disposed at the end of this block; the returned list still refers to
-            // that web.
-            using (SPWeb web = site.RootWeb)
+            // site.RootWeb belongs to the caller's site, so it is not disposed here.
+            SPWeb web = site.RootWeb;
             {
 
                 // Get List

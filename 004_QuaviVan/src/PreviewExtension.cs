@@ -39,6 +39,9 @@ namespace QuaviVan
             proc.StartInfo.RedirectStandardError = true;
             globfunc.WriteToLog(iLogLevel, sCommand + " Start", false, "");
             proc.Start();
+            // Both pipes are read while the tool runs, so that a full pipe cannot block it.
+            System.Threading.Tasks.Task<string> tOutput = proc.StandardOutput.ReadToEndAsync();
+            System.Threading.Tasks.Task<string> tError = proc.StandardError.ReadToEndAsync();
             globfunc.WriteToLog(iLogLevel, sCommand + " Wait To Exit", false, "");
             // Waits at most 10 s (10000 ms); a tool still running after that is killed and the
             // call returns false.
@@ -63,11 +66,9 @@ namespace QuaviVan
                 catch { }
             }
 
-            // Output is read only after exit, so a tool that fills the redirected pipe buffer
-            // blocks until the timeout kills it.
-            string soutput = proc.StandardOutput.ReadToEnd();
+            string soutput = tOutput.Result;
             globfunc.WriteToLog(iLogLevel, sCommand + " Info: " + soutput, false, "");
-            string soutput2 = proc.StandardError.ReadToEnd();
+            string soutput2 = tError.Result;
             globfunc.WriteToLog(iLogLevel, sCommand + " Error: " + soutput2, false, "");
             globfunc.WriteToLog(iLogLevel, sCommand + " Exit code: " + proc.ExitCode, false, "");
             // Success means a zero exit code; any other code is logged with stderr and returns

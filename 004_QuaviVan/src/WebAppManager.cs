@@ -186,6 +186,7 @@ namespace QuaviVan
                     if (!root.DoesUserHavePermissions(SPBasePermissions.ManagePermissions))
                     {
                         ShowInfo("You have no rights for site-collection " + site.Url);
+                        site.Dispose();
                         continue;
                     }
                 }
@@ -225,6 +226,7 @@ namespace QuaviVan
                 catch
                 {
                     ShowInfo("You have no rights for site-collection " + site.Url);
+                    site.Dispose();
                     continue;
                 }
 
@@ -302,6 +304,7 @@ namespace QuaviVan
                 catch
                 {
                     ShowInfo("You have no rights for site-collection " + site.Url);
+                    site.Dispose();
                     continue;
                 }
 
@@ -385,6 +388,10 @@ namespace QuaviVan
                     catch
                     {
                     }
+                    finally
+                    {
+                        web.Dispose();
+                    }
                 }
 
                 ShowInfo("Remove System Data");
@@ -426,7 +433,6 @@ namespace QuaviVan
 
                 }
 
-                // Only reached when the site collection was not skipped earlier.
                 site.Dispose();
             }
         }
@@ -622,6 +628,7 @@ namespace QuaviVan
                         if (!root.DoesUserHavePermissions(SPBasePermissions.ManagePermissions))
                         {
                             ShowInfo("You have no rights for site-collection " + site.Url);
+                            site.Dispose();
                             continue;
                         }
                     }
@@ -647,6 +654,7 @@ namespace QuaviVan
                 catch (Exception ex)
                 {
                     ShowWarning("Cannot activate on of the Document Preview features on site: " + site.Url + ". Site will not be configured. Exception: " + ex.Message);
+                    site.Dispose();
                     continue;
                 }
 
@@ -654,12 +662,14 @@ namespace QuaviVan
                 {
                     if (!AddFieldToContentType(site))
                     {
+                        site.Dispose();
                         continue;
                     }
                 }
                 catch (Exception ex)
                 {
                     ShowWarning("Content Type Document Extension failed. Site: " + site.Url + " will not be configured. Exception: " + ex.Message);
+                    site.Dispose();
                     continue;
                 }
 
@@ -709,6 +719,7 @@ namespace QuaviVan
                     catch (Exception ex)
                     {
                         ShowWarning("Site: " + site.Url + " CreateJobListDataList failed. Site: " + site.Url + " will not be configured. Exception: " + ex.Message);
+                        site.Dispose();
                         continue;
                     }
 
@@ -720,6 +731,7 @@ namespace QuaviVan
                     catch (Exception ex)
                     {
                         ShowWarning("Site: " + site.Url + " CreateJobDataList failed. Site: " + site.Url + " will not be configured. Exception: " + ex.Message);
+                        site.Dispose();
                         continue;
                     }
 
@@ -732,6 +744,7 @@ namespace QuaviVan
                     catch
                     {
                         ShowInfo("You have no rights for site-collection " + site.Url);
+                        site.Dispose();
                         continue;
                     }
 
@@ -890,6 +903,7 @@ namespace QuaviVan
                     catch
                     {
                         ShowInfo("You have no rights for site-collection " + site.Url);
+                        site.Dispose();
                         continue;
                     }
                 }
@@ -898,7 +912,6 @@ namespace QuaviVan
                 // individual webs, lists or views failed on the way.
                 bSomeSiteConfigured = true;
                 if (bTopLevelSite) bTopLevelSiteConfigured = true;
-                // Site collections skipped by a continue above are not disposed here.
                 site.Dispose();
             }
 

@@ -53,8 +53,9 @@ namespace docPreviewConfigurator
                     prop.CreateCrawledProperty(propertyName, false, propSetId, (int)variant);
                     prop.Update();
                 }
-                catch (Exception)
+                catch (Exception Ex)
                 {
+                    throw new ApplicationException("Cannot create crawled property '" + propertyName + "': " + Ex.Message, Ex);
                 }
             }
         }

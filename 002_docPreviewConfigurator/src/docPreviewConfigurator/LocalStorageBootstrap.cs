@@ -36,20 +36,21 @@ namespace docPreviewConfigurator
                 messages.Add("Created local folder: " + path);
             }
 
-            if (grantWriteAccess && EnsureModifyToEveryone(path))
+            if (grantWriteAccess && EnsureModifyToWorkerProcesses(path))
                 messages.Add("Granted local write permissions: " + path);
         }
-        private static bool EnsureModifyToEveryone(string path)
+        private static bool EnsureModifyToWorkerProcesses(string path)
         {
-            SecurityIdentifier everyone = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+            // IIS_IUSRS: the worker processes that write here, not every local user.
+            SecurityIdentifier workerProcesses = new SecurityIdentifier("S-1-5-32-568");
             DirectoryInfo directory = new DirectoryInfo(path);
             DirectorySecurity security = directory.GetAccessControl();
 
-            if (HasModifyToEveryone(security, everyone))
+            if (HasModifyToWorkerProcesses(security, workerProcesses))
                 return false;
 
             FileSystemAccessRule workerProcessRule = new FileSystemAccessRule(
-                everyone,
+                workerProcesses,
                 FileSystemRights.Modify,
                 InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                 PropagationFlags.None,
@@ -61,7 +62,7 @@ namespace docPreviewConfigurator
             return true;
         }
 
-        private static bool HasModifyToEveryone(DirectorySecurity security, SecurityIdentifier everyone)
+        private static bool HasModifyToWorkerProcesses(DirectorySecurity security, SecurityIdentifier workerProcesses)
         {
             var rules = security.GetAccessRules(true, true, typeof(SecurityIdentifier));
 
@@ -70,7 +71,7 @@ namespace docPreviewConfigurator
                 if (rule.AccessControlType != AccessControlType.Allow)
                     continue;
 
-                if (!everyone.Equals(rule.IdentityReference))
+                if (!workerProcesses.Equals(rule.IdentityReference))
                     continue;
 
                 FileSystemRights requiredRights = FileSystemRights.ReadData |

@@ -63,13 +63,11 @@ namespace docPreviewConfigurator
             {
                 try
                 {
-                    // If creation throws, mp stays null and the method returns without adding a
-                    // mapping.
                     mp = _allManagedProperties.Create(propertyName, dataType);
                 }
-                catch (Exception)
+                catch (Exception Ex)
                 {
-
+                    throw new ApplicationException("Cannot create managed property '" + propertyName + "': " + Ex.Message, Ex);
                 }
             }
 

@@ -101,7 +101,7 @@ namespace QuaviVan.LorlevoPreviewWebPart
                         // ends in the access message below.
                         SPListItem oItem = oWeb.GetFile(mURL).Item;
                         if (oItem.Fields.ContainsField("Lorlevo_x0020_Document_x0020_Preview"))
-                            sLorlevoPreview = oItem[oItem.Fields.GetField("Lorlevo_x0020_Document_x0020_Preview").Id].ToString();
+                            sLorlevoPreview = Convert.ToString(oItem[oItem.Fields.GetField("Lorlevo_x0020_Document_x0020_Preview").Id]);
                         else return;
 
                         // A missing file name leaves {1} empty, and the preview is still rendered.
@@ -138,7 +138,11 @@ namespace QuaviVan.LorlevoPreviewWebPart
                         }
                         catch { }
                         // Read for symmetry with the URL path, but not used in the template.
-                        sDocFullName = rowData["DocUrl"].ToString();
+                        try
+                        {
+                            sDocFullName = rowData["DocUrl"].ToString();
+                        }
+                        catch { }
                     }
                 }
 

@@ -86,11 +86,10 @@ namespace QuaviVan.QuaviVanSearchController
                         XmlDocument sDoc = new System.Xml.XmlDocument();
                         sDoc.LoadXml(crWebPart.PropertiesToRetrieve);
                         XmlNode colNode = sDoc.SelectSingleNode("Columns");
-                        // This is null when preview was never enabled, and RemoveChild then
-                        // throws. The message is shown and parts not yet processed keep their
-                        // settings.
+                        // This is null when preview was never enabled on this part.
                         XmlNode webPartNode = colNode.SelectSingleNode("Column[@Name='LorlevoPreview']");
-                        colNode.RemoveChild(webPartNode);
+                        if (webPartNode != null)
+                            colNode.RemoveChild(webPartNode);
                         crWebPart.PropertiesToRetrieve = sDoc.InnerXml;
                         crWebPart.UseLocationVisualization = true;
                         sDoc = new XmlDocument();

@@ -105,6 +105,7 @@ namespace QuaviVan.ControlTemplates.QuaviVan
                 ListItem li = new ListItem(w.Title, w.ID.ToString());
                 cbWebs.Items.Add(li);
                 FillSubWebs(w);
+                w.Dispose();
             }
         }
         protected void cbWebs_SelectedIndexChanged(object sender, EventArgs e)

@@ -29,13 +29,14 @@
         <input type="hidden" id="tbLang" runat="server" />
     </form>
     <script type="text/javascript">
-        // tbNote holds the stickers (id^left^top^author^text, separated by |); on a postback it
-        // carries the new sticker, or the id of the one to delete.
+        // tbNote holds the stickers (id^left^top^author^text, separated by |, the text with %, ^
+        // and | as %25, %5E and %7C); on a postback it carries the new sticker, or the id of the
+        // one to delete.
         var tbNote = document.getElementById('<%= tbNote.ClientID %>');
         var bEditable = document.getElementById('<%= tbEditable.ClientID %>').value == '1';
 
         function addSticker() {
-            tbNote.value = 'ntNew^10^10^' + document.getElementById('<%= tbCurrentUser.ClientID %>').value + '^' + document.getElementById('stickerText').value;
+            tbNote.value = 'ntNew^10^10^' + document.getElementById('<%= tbCurrentUser.ClientID %>').value + '^' + document.getElementById('stickerText').value.replace(/%/g, '%25').replace(/\^/g, '%5E').replace(/\|/g, '%7C');
             return true;
         }
 
@@ -48,7 +49,7 @@
                 div.className = 'sticker';
                 div.style.left = parts[1] + 'px';
                 div.style.top = parts[2] + 'px';
-                div.textContent = parts[4] + ' (' + parts[3] + ') ';
+                div.textContent = parts[4].replace(/%7C/g, '|').replace(/%5E/g, '^').replace(/%25/g, '%') + ' (' + parts[3] + ') ';
                 if (bEditable) {
                     var btn = document.createElement('button');
                     btn.type = 'button';

@@ -303,6 +303,9 @@ namespace QuaviVan.Layouts.QuaviVan
                             }
                             return;
                         }
+                        // the postbacks open the web under its new IDs
+                        this.ViewState["siteid"] = spIDSite;
+                        this.ViewState["webid"] = spIDWeb;
                     }
 
                 }
@@ -366,6 +369,8 @@ namespace QuaviVan.Layouts.QuaviVan
                 {
                     if (Int32.TryParse(Request.QueryString["pagescount"], out iPagesCount))
                         tbPages.Value = iPagesCount.ToString();
+                    else
+                        iPagesCount = -1;
                 }
                 try
                 {

@@ -66,7 +66,7 @@ namespace QuaviVan.Layouts.QuaviVan
 
         private String GetExtensions()
         {
-            String supportedExtensions = "docx;docm;dot;mht;doc;dotx;rtf;mhtml;xlsx;xltx;xls;xlsm;xltm;csv;pptx;pptm;eml;msg;pdf;eps;ai,txt;aspx;html;asp;htm;xml;dwg;dxf;vsd;vss;vtx;vdx;vst;vsx;bmp;exif;ico;jpeg;tif;wmf;emf;gif;jpg;png;tiff";
+            String supportedExtensions = "docx;docm;dot;mht;doc;dotx;rtf;mhtml;xlsx;xltx;xls;xlsm;xltm;csv;pptx;pptm;eml;msg;pdf;eps;ai;txt;aspx;html;asp;htm;xml;dwg;dxf;vsd;vss;vtx;vdx;vst;vsx;bmp;exif;ico;jpeg;tif;wmf;emf;gif;jpg;png;tiff";
 
             Guid spSiteID = SPContext.Current.Site.ID;
 

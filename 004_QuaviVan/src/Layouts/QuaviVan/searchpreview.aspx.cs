@@ -32,7 +32,7 @@ namespace QuaviVan.Layouts.QuaviVan
                 String sURL = "";
                 try
                 {
-                    SPSecurity.RunWithElevatedPrivileges(delegate ()
+                    // Read as the current user, so that item permissions hold
                     {
                         LocalWriteToLog(1, requestIdforLog + " searchpreview. Open site", true);
                         // Open site
@@ -74,14 +74,14 @@ namespace QuaviVan.Layouts.QuaviVan
                             }
                             }
                         }
-                    });
+                    }
 
 
                     LocalWriteToLog(1, requestIdforLog + " searchpreview. Preview URL: " + sURL, true);
 
                     if (sURL == "")
                     {
-                        LorlevoURLRedirect.Redirect(this.Page, sURL);
+                        LorlevoURLRedirect.Redirect(this.Page, "previewframe.aspx");
                         return;
                     }
 
