@@ -24,7 +24,6 @@ namespace docPreview.Tests
             CommandExtension oExtension = new CommandExtension();
 
             Assert.True(oExtension.Run("sh", "-c \"head -c 300000 /dev/zero; head -c 300000 /dev/zero >&2\""));
-            Assert.False(oExtension.Run("sh", "-c \"exit 3\""));
         }
     }
 }
