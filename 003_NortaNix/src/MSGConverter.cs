@@ -11,8 +11,8 @@ namespace NortaNix
     public class MSGConverter
     {
         Message message;
-        string mRecepientsTo = "";
-        string mRecepientsCC = "";
+        string mRecipientsTo = "";
+        string mRecipientsCC = "";
         string mAttachments = "";
 
         public MSGConverter(Stream strm)
@@ -26,9 +26,9 @@ namespace NortaNix
                 {
                     // Every recipient that is not of type To is put in the CC list.
                     if (rcp.Type == RecipientType.To)
-                        AddRecepient(rcp.DisplayName, ref mRecepientsTo);
+                        AddRecipient(rcp.DisplayName, ref mRecipientsTo);
                     else
-                        AddRecepient(rcp.DisplayName, ref mRecepientsCC);
+                        AddRecipient(rcp.DisplayName, ref mRecipientsCC);
                 }
             }
             catch
@@ -89,7 +89,7 @@ namespace NortaNix
             }
         }
 
-        private void AddRecepient(string rcpDisplayName, ref string rcpString)
+        private void AddRecipient(string rcpDisplayName, ref string rcpString)
         {
             if (rcpString != "")
                 rcpString += "; ";
@@ -135,7 +135,7 @@ namespace NortaNix
         {
             get
             {
-                return mRecepientsTo;
+                return mRecipientsTo;
             }
         }
 
@@ -143,7 +143,7 @@ namespace NortaNix
         {
             get
             {
-                return mRecepientsCC;
+                return mRecipientsCC;
             }
         }
         public string From

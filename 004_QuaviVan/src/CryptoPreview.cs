@@ -9,9 +9,9 @@ namespace QuaviVan
         private byte[] saltValue;
         private string password;
         private int iterations = 1024;
-        public CryptoPreview(string psw, string sVector)
+        public CryptoPreview(string psw, string sSalt)
         {
-            saltValue = Encoding.ASCII.GetBytes(sVector);
+            saltValue = Encoding.ASCII.GetBytes(sSalt);
             password = psw;
         }
 
@@ -46,7 +46,7 @@ namespace QuaviVan
             encStream.Close();
         }
 
-        public void EncryptSting(string text, System.IO.Stream outStream)
+        public void EncryptString(string text, System.IO.Stream outStream)
         {
             Rfc2898DeriveBytes DeriveBytes = new Rfc2898DeriveBytes(password, saltValue, iterations);
             RijndaelManaged RM = new RijndaelManaged();

@@ -123,14 +123,14 @@ namespace QuaviVan
                         using (SPWeb web = site.OpenWeb(webID))
                         {
                             web.AllowUnsafeUpdates = true;
-                            SPList historyList = web.Lists.TryGetList("Lorlevo Notes List");
-                            if (historyList != null)
+                            SPList notesList = web.Lists.TryGetList("Lorlevo Notes List");
+                            if (notesList != null)
                             {
                                 EventFiringHandler efh = new EventFiringHandler();
                                 efh.DisableHandleEventFiring();
                                 try
                                 {
-                                    SPFolder notesFolder = historyList.RootFolder;
+                                    SPFolder notesFolder = notesList.RootFolder;
                                     string serverRelativeUrl = notesFolder.ServerRelativeUrl;
                                     if (!serverRelativeUrl.EndsWith("/"))
                                         serverRelativeUrl += "/";
@@ -171,17 +171,17 @@ namespace QuaviVan
                     using (SPWeb web = site.OpenWeb(webID))
                     {
                         web.AllowUnsafeUpdates = true;
-                        SPList historyList = web.Lists.TryGetList("Lorlevo Notes List");
-                        if (historyList == null)
+                        SPList notesList = web.Lists.TryGetList("Lorlevo Notes List");
+                        if (notesList == null)
                         {
                             EventFiringHandler efh = new EventFiringHandler();
                             efh.DisableHandleEventFiring();
                             try
                             {
                                 Guid listID = web.Lists.Add("Lorlevo Notes List", "Lorlevo Notes List", SPListTemplateType.DocumentLibrary);
-                                historyList = web.Lists[listID];
-                                historyList.Hidden = true;
-                                historyList.Update();
+                                notesList = web.Lists[listID];
+                                notesList.Hidden = true;
+                                notesList.Update();
                             }
                             finally
                             {
@@ -192,16 +192,16 @@ namespace QuaviVan
                         efh1.DisableHandleEventFiring();
                         try
                         {
-                            SPFolder notesFolder = historyList.RootFolder;
+                            SPFolder notesFolder = notesList.RootFolder;
                             string serverRelativeUrl = notesFolder.ServerRelativeUrl;
                             if (!serverRelativeUrl.EndsWith("/"))
                                 serverRelativeUrl += "/";
                             serverRelativeUrl += itemID.ToString() + ".ntf";
                             MemoryStream ms = new MemoryStream();
                             CryptoPreview cw = new CryptoPreview(itemID.ToString(), siteID.ToString());
-                            cw.EncryptSting(sContent, ms);
+                            cw.EncryptString(sContent, ms);
                             ms.Position = 0;
-                            SPFile notesFile = notesFolder.Files.Add(serverRelativeUrl, ms, true);
+                            notesFolder.Files.Add(serverRelativeUrl, ms, true);
                             ms.Close();
                         }
                         finally
@@ -223,11 +223,11 @@ namespace QuaviVan
                     {
                         using (SPWeb web = site.OpenWeb(webID))
                         {
-                            SPList historyList = web.Lists.TryGetList("Lorlevo Notes List");
-                            if (historyList != null)
+                            SPList notesList = web.Lists.TryGetList("Lorlevo Notes List");
+                            if (notesList != null)
                             {
-                                SPFolder histFolder = historyList.RootFolder;
-                                string serverRelativeUrl = histFolder.ServerRelativeUrl;
+                                SPFolder notesFolder = notesList.RootFolder;
+                                string serverRelativeUrl = notesFolder.ServerRelativeUrl;
                                 if (!serverRelativeUrl.EndsWith("/"))
                                     serverRelativeUrl += "/";
                                 serverRelativeUrl += itemID.ToString() + ".ntf";
@@ -238,8 +238,8 @@ namespace QuaviVan
                                 catch { }
                                 if (existing != null && (existing is SPFile) && (existing as SPFile).Exists)
                                 {
-                                    SPFile histFile = existing as SPFile;
-                                    Stream inp = histFile.OpenBinaryStream(SPOpenBinaryOptions.SkipVirusScan);
+                                    SPFile notesFile = existing as SPFile;
+                                    Stream inp = notesFile.OpenBinaryStream(SPOpenBinaryOptions.SkipVirusScan);
                                     CryptoPreview cw = new CryptoPreview(itemID.ToString(), siteID.ToString());
                                     string sContent = cw.DecryptString(inp);
                                     inp.Close();
@@ -250,24 +250,24 @@ namespace QuaviVan
                                             res.Add(pn1);
                                             pn1.NoteID = "ntOld";
                                             pn1.Content = sContent;
-                                            SPListItem itm = histFile.Item;
-                                            SPField fdN = itm.Fields.GetFieldByInternalName("RealAuthor");
-                                            SPField fdD = itm.Fields.GetFieldByInternalName("Modified");
-                                            pn1.Author = fdN.GetFieldValueAsText(itm[fdN.Id]) + ", " + fdD.GetFieldValueAsText(itm[fdD.Id]);
+                                            SPListItem itm = notesFile.Item;
+                                            SPField fdAuthor = itm.Fields.GetFieldByInternalName("RealAuthor");
+                                            SPField fdModified = itm.Fields.GetFieldByInternalName("Modified");
+                                            pn1.Author = fdAuthor.GetFieldValueAsText(itm[fdAuthor.Id]) + ", " + fdModified.GetFieldValueAsText(itm[fdModified.Id]);
                                         }
                                         else
                                         {
                                             string[] all = sContent.Split('|');
-                                            foreach (string waste in all)
+                                            foreach (string sNote in all)
                                             {
-                                                var wasteParts = waste.Split('^');
+                                                var noteParts = sNote.Split('^');
                                                 PreviewNote pn1 = new PreviewNote();
                                                 res.Add(pn1);
-                                                pn1.NoteID = wasteParts[0];
-                                                pn1.Left = wasteParts[1];
-                                                pn1.Top = wasteParts[2];
-                                                pn1.Author = wasteParts[3];
-                                                pn1.Content = UnescapeSeparators(wasteParts[4]);
+                                                pn1.NoteID = noteParts[0];
+                                                pn1.Left = noteParts[1];
+                                                pn1.Top = noteParts[2];
+                                                pn1.Author = noteParts[3];
+                                                pn1.Content = UnescapeSeparators(noteParts[4]);
                                             }
                                         }
                                     }

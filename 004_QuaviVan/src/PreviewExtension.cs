@@ -66,16 +66,16 @@ namespace QuaviVan
                 catch { }
             }
 
-            string soutput = tOutput.Result;
-            globfunc.WriteToLog(iLogLevel, sCommand + " Info: " + soutput, false, "");
-            string soutput2 = tError.Result;
-            globfunc.WriteToLog(iLogLevel, sCommand + " Error: " + soutput2, false, "");
+            string sOutput = tOutput.Result;
+            globfunc.WriteToLog(iLogLevel, sCommand + " Info: " + sOutput, false, "");
+            string sError = tError.Result;
+            globfunc.WriteToLog(iLogLevel, sCommand + " Error: " + sError, false, "");
             globfunc.WriteToLog(iLogLevel, sCommand + " Exit code: " + proc.ExitCode, false, "");
             // Success means a zero exit code; any other code is logged with stderr and returns
             // false.
             if (proc.ExitCode != 0)
             {
-                globfunc.WriteToLog(iLogLevel, sCommand + " " + sArgs + "; Error: " + soutput2, true, "");
+                globfunc.WriteToLog(iLogLevel, sCommand + " " + sArgs + "; Error: " + sError, true, "");
                 return false;
             }
 

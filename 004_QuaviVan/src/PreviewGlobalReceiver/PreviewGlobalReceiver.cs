@@ -110,11 +110,11 @@ namespace QuaviVan.PreviewGlobalReceiver
                 {
                     using (SPSite mySite = new SPSite(siteID))
                     {
-                        using (SPWeb myRootWeb = mySite.OpenWeb(webID))
+                        using (SPWeb myWeb = mySite.OpenWeb(webID))
                         {
                             // A web without the preview list simply skips this part; the notes
                             // list is still checked below.
-                            SPList listData = myRootWeb.Lists.TryGetList("Lorlevo Preview Data");
+                            SPList listData = myWeb.Lists.TryGetList("Lorlevo Preview Data");
                             if (listData != null)
                             {
                                 // Try delete the preview as SYSTEM
@@ -133,7 +133,7 @@ namespace QuaviVan.PreviewGlobalReceiver
                                 // file.
                                 try
                                 {
-                                    oCheck = myRootWeb.GetFileOrFolderObject(sFileRef);
+                                    oCheck = myWeb.GetFileOrFolderObject(sFileRef);
                                 }
                                 catch
                                 {
@@ -143,7 +143,7 @@ namespace QuaviVan.PreviewGlobalReceiver
                                 // an existing SPFile is deleted.
                                 if ((oCheck != null) && (oCheck is SPFile) && ((oCheck as SPFile).Exists))
                                 {
-                                    myRootWeb.AllowUnsafeUpdates = true;
+                                    myWeb.AllowUnsafeUpdates = true;
                                     // First, change event firing settings
                                     this.EventFiringEnabled = false;
                                     try
@@ -160,7 +160,7 @@ namespace QuaviVan.PreviewGlobalReceiver
                             }
 
                             // Same steps as above, for the notes file with the .ntf extension.
-                            listData = myRootWeb.Lists.TryGetList("Lorlevo Notes List");
+                            listData = myWeb.Lists.TryGetList("Lorlevo Notes List");
                             if (listData != null)
                             {
                                 // Try delete the NTF notes file as SYSTEM
@@ -174,7 +174,7 @@ namespace QuaviVan.PreviewGlobalReceiver
                                 object oCheck = null;
                                 try
                                 {
-                                    oCheck = myRootWeb.GetFileOrFolderObject(sFileRef);
+                                    oCheck = myWeb.GetFileOrFolderObject(sFileRef);
                                 }
                                 catch
                                 {
@@ -182,7 +182,7 @@ namespace QuaviVan.PreviewGlobalReceiver
 
                                 if ((oCheck != null) && (oCheck is SPFile) && ((oCheck as SPFile).Exists))
                                 {
-                                    myRootWeb.AllowUnsafeUpdates = true;
+                                    myWeb.AllowUnsafeUpdates = true;
                                     // First, change event firing settings
                                     this.EventFiringEnabled = false;
                                     try

@@ -87,33 +87,33 @@ namespace QuaviVan.QuaviVanSearchController
                         sDoc.LoadXml(crWebPart.PropertiesToRetrieve);
                         XmlNode colNode = sDoc.SelectSingleNode("Columns");
                         // This is null when preview was never enabled on this part.
-                        XmlNode webPartNode = colNode.SelectSingleNode("Column[@Name='LorlevoPreview']");
-                        if (webPartNode != null)
-                            colNode.RemoveChild(webPartNode);
+                        XmlNode previewColumnNode = colNode.SelectSingleNode("Column[@Name='LorlevoPreview']");
+                        if (previewColumnNode != null)
+                            colNode.RemoveChild(previewColumnNode);
                         crWebPart.PropertiesToRetrieve = sDoc.InnerXml;
                         crWebPart.UseLocationVisualization = true;
                         sDoc = new XmlDocument();
                         sDoc.LoadXml(crWebPart.Xsl);
 
-                        string sXSTL = sDoc.InnerXml;
-                        int pStart = sXSTL.IndexOf("<!-- Lorlevo Preview start -->");
+                        string sXSLT = sDoc.InnerXml;
+                        int pStart = sXSLT.IndexOf("<!-- Lorlevo Preview start -->");
                         // Greater than 0 rather than at least 0, because a marker at position 0
                         // cannot occur inside a stylesheet.
                         if (pStart > 0)
                         {
-                            int pPosition = sXSTL.IndexOf("<!-- Before Lorlevo Preview");
+                            int pPosition = sXSLT.IndexOf("<!-- Before Lorlevo Preview");
                             // Cuts out the text from the start marker up to the "Before" comment,
                             // leaving the original icon markup that is wrapped in that comment.
-                            sXSTL = sXSTL.Remove(pStart, pPosition - pStart);
-                            pPosition = sXSTL.IndexOf("<!-- Before Lorlevo Preview");
-                            sXSTL = sXSTL.Replace("<!-- Before Lorlevo Preview", "");
+                            sXSLT = sXSLT.Remove(pStart, pPosition - pStart);
+                            pPosition = sXSLT.IndexOf("<!-- Before Lorlevo Preview");
+                            sXSLT = sXSLT.Replace("<!-- Before Lorlevo Preview", "");
                             // Removes the "-->" that closed the wrapping comment, so the original
                             // markup is active again. For example, "<!-- Before Lorlevo Preview X
                             // -->" becomes " X ".
-                            int pPosStart = sXSTL.IndexOf("-->", pPosition);
+                            int pPosStart = sXSLT.IndexOf("-->", pPosition);
 
-                            sXSTL = sXSTL.Remove(pPosStart, 3);
-                            sDoc.InnerXml = sXSTL;
+                            sXSLT = sXSLT.Remove(pPosStart, 3);
+                            sDoc.InnerXml = sXSLT;
                             crWebPart.Xsl = sDoc.InnerXml;
                         }
                         // Saves each matching part separately, inside the loop.
@@ -199,27 +199,27 @@ namespace QuaviVan.QuaviVanSearchController
                         XmlDocument sDoc = new System.Xml.XmlDocument();
                         sDoc.LoadXml(crWebPart.PropertiesToRetrieve);
                         XmlNode colNode = sDoc.SelectSingleNode("Columns");
-                        XmlNode webPartNode = colNode.SelectSingleNode("Column[@Name='LorlevoPreview']");
+                        XmlNode previewColumnNode = colNode.SelectSingleNode("Column[@Name='LorlevoPreview']");
                         // A part that already has the column is skipped, so enabling twice does
                         // not duplicate the markup.
-                        if (webPartNode != null) continue;
+                        if (previewColumnNode != null) continue;
                         // Location visualization is turned off here and turned back on during
                         // removal.
                         crWebPart.UseLocationVisualization = false;
-                        webPartNode = sDoc.CreateElement("Column");
-                        colNode.AppendChild(webPartNode);
-                        XmlAttribute webPartAttr = sDoc.CreateAttribute("Name");
-                        webPartAttr.InnerText = "LorlevoPreview";
-                        webPartNode.Attributes.Append(webPartAttr);
+                        previewColumnNode = sDoc.CreateElement("Column");
+                        colNode.AppendChild(previewColumnNode);
+                        XmlAttribute nameAttr = sDoc.CreateAttribute("Name");
+                        nameAttr.InnerText = "LorlevoPreview";
+                        previewColumnNode.Attributes.Append(nameAttr);
                         crWebPart.PropertiesToRetrieve = sDoc.InnerXml;
                         sDoc = new XmlDocument();
                         sDoc.LoadXml(crWebPart.Xsl);
                         XmlNamespaceManager namespaceMgr = new XmlNamespaceManager(sDoc.NameTable);
                         namespaceMgr.AddNamespace("xsl", "http://www.w3.org/1999/XSL/Transform");
-                        XmlNode webPartNodeX = sDoc.SelectSingleNode("xsl:stylesheet/xsl:template[@match='Result']", namespaceMgr);
+                        XmlNode resultTemplateNode = sDoc.SelectSingleNode("xsl:stylesheet/xsl:template[@match='Result']", namespaceMgr);
                         // Because of the leading "//", the search covers the whole document and
                         // not only the Result template. This throws if no srch-Icon div exists.
-                        XmlNode tNode = webPartNodeX.SelectSingleNode("//div[@class='srch-Icon']", namespaceMgr);
+                        XmlNode tNode = resultTemplateNode.SelectSingleNode("//div[@class='srch-Icon']", namespaceMgr);
 
                         // The original icon markup is kept inside a trailing comment so that
                         // removal can restore it. The markers must stay identical to those used in

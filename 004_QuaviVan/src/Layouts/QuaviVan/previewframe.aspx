@@ -14,7 +14,7 @@
         <div id="divDocName" runat="server" style="display: none"><div id="divInnerDocName" runat="server"></div></div>
         <div id="previewDiv" runat="server" class="previewbox"><img id="previewImage" runat="server" alt="" /></div>
         <div id="stickerBar">
-            <%= captionAddSticker1 %>: <input type="text" id="stickerText" />
+            <%= captionAddSticker %>: <input type="text" id="stickerText" />
             <asp:Button ID="btnCreateNote" runat="server" Text="OK" OnClientClick="return addSticker();" />
             <asp:Button ID="btnDeleteNote" runat="server" Text="Delete" style="display: none" />
         </div>

@@ -45,7 +45,7 @@ namespace QuaviVan.Layouts.QuaviVan
         protected string captionNextPage = "Next page";
         protected string captionPage = "Preview page";
         protected string captionFrom = "from";
-        protected string captionAddSticker1 = "Add Sticker";
+        protected string captionAddSticker = "Add Sticker";
 
 
         protected override Boolean AllowAnonymousAccess
@@ -526,7 +526,7 @@ namespace QuaviVan.Layouts.QuaviVan
                 captionNextPage = "דף הבא";
                 captionPage = "דף תצוגה מקדימה";
                 captionFrom = "מ-";
-                captionAddSticker1 = "הוסף פתק";
+                captionAddSticker = "הוסף פתק";
             }
         }
 
