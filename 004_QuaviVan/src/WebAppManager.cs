@@ -1523,7 +1523,7 @@ namespace QuaviVan
                 IList<SPAppInstance> appInstances = GetAppInstances(site, web);
                 if (appInstances == null) return;
 
-                Guid modernPreviewAppProductId = new Guid("3d3c9eef-3c30-41c5-a30d-c4338d8b9f1b");
+                Guid modernPreviewAppProductId = new Guid(globfunc.cn_modern_preview_app_product_id);
 
                 foreach (SPAppInstance appInstance in appInstances)
                 {
@@ -1687,7 +1687,7 @@ namespace QuaviVan
             try
             {
                 bool changed = false;
-                Guid modernPreviewFieldRendererId = new Guid("dd813a75-7a65-4070-abdc-640360ba0b41");
+                Guid modernPreviewFieldRendererId = new Guid(globfunc.cn_modern_preview_component_id);
 
                 if (fld.ClientSideComponentId != modernPreviewFieldRendererId)
                 {
@@ -1826,7 +1826,7 @@ namespace QuaviVan
                     Guid id = Guid.NewGuid();
                     // The doubled braces in the format string produce the literal "{}" for
                     // ClientSideComponentProperties.
-                    string schemaXml = String.Format("<Field Type=\"QuaviVan\" DisplayName=\"Lorlevo Document Preview\" ShowInDisplayForm=\"FALSE\" ShowInEditForm=\"FALSE\" ShowInNewForm=\"FALSE\" ShowInVersionHistory=\"FALSE\" Required=\"FALSE\" Group=\"Lorlevo\" ID=\"{0}\" StaticName=\"Lorlevo_x0020_Document_x0020_Preview\" Name=\"Lorlevo_x0020_Document_x0020_Preview\"  Sortable=\"FALSE\" Filterable=\"FALSE\" ShowInFileDlg=\"FALSE\" JSLink=\"/_layouts/15/QuaviVan/scripts/previewlink.js\" ClientSideComponentId=\"dd813a75-7a65-4070-abdc-640360ba0b41\" ClientSideComponentProperties=\"{{}}\" />", id.ToString());
+                    string schemaXml = String.Format(globfunc.cn_fieldXML, id.ToString());
                     rootWeb.Fields.AddFieldAsXml(schemaXml);
                     field = rootWeb.Fields.GetFieldByInternalName("Lorlevo_x0020_Document_x0020_Preview");
                 }

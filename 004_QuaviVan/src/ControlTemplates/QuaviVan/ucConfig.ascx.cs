@@ -124,45 +124,45 @@ namespace QuaviVan.ControlTemplates.QuaviVan
                 List<CheckItem> glItems = new List<CheckItem>();
                 if (!IsPostBack)
                 {
-                    CheckItem _ = new CheckItem();
-                    _.Caption = ".docx";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    CheckItem ciFormat = new CheckItem();
+                    ciFormat.Caption = ".docx";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
 
-                    _ = new CheckItem();
-                    _.Caption = ".doc";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    ciFormat = new CheckItem();
+                    ciFormat.Caption = ".doc";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
 
-                    _ = new CheckItem();
-                    _.Caption = ".docm";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    ciFormat = new CheckItem();
+                    ciFormat.Caption = ".docm";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
 
-                    _ = new CheckItem();
-                    _.Caption = ".dotx";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    ciFormat = new CheckItem();
+                    ciFormat.Caption = ".dotx";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
 
-                    _ = new CheckItem();
-                    _.Caption = ".dot";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    ciFormat = new CheckItem();
+                    ciFormat.Caption = ".dot";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
 
-                    _ = new CheckItem();
-                    _.Caption = ".rtf";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    ciFormat = new CheckItem();
+                    ciFormat.Caption = ".rtf";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
 
-                    _ = new CheckItem();
-                    _.Caption = ".mht";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    ciFormat = new CheckItem();
+                    ciFormat.Caption = ".mht";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
 
-                    _ = new CheckItem();
-                    _.Caption = ".mhtml";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    ciFormat = new CheckItem();
+                    ciFormat.Caption = ".mhtml";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
                 }
                 // The group title is HTML and is rendered as markup, not as plain text.
                 cbList.AddGroup("<u>Microsoft Word</u>", glItems);
@@ -172,35 +172,35 @@ namespace QuaviVan.ControlTemplates.QuaviVan
                 List<CheckItem> glItems = new List<CheckItem>();
                 if (!IsPostBack)
                 {
-                    CheckItem _ = new CheckItem();
-                    _.Caption = ".xlsx";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    CheckItem ciFormat = new CheckItem();
+                    ciFormat.Caption = ".xlsx";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
 
-                    _ = new CheckItem();
-                    _.Caption = ".xlsm";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    ciFormat = new CheckItem();
+                    ciFormat.Caption = ".xlsm";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
 
-                    _ = new CheckItem();
-                    _.Caption = ".xltx";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    ciFormat = new CheckItem();
+                    ciFormat.Caption = ".xltx";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
 
-                    _ = new CheckItem();
-                    _.Caption = ".xltm";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    ciFormat = new CheckItem();
+                    ciFormat.Caption = ".xltm";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
 
-                    _ = new CheckItem();
-                    _.Caption = ".xls";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    ciFormat = new CheckItem();
+                    ciFormat.Caption = ".xls";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
 
-                    _ = new CheckItem();
-                    _.Caption = ".csv";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    ciFormat = new CheckItem();
+                    ciFormat.Caption = ".csv";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
                 }
                 cbList.AddGroup("<u>Microsoft Excel</u>", glItems);
             }
@@ -209,15 +209,15 @@ namespace QuaviVan.ControlTemplates.QuaviVan
                 List<CheckItem> glItems = new List<CheckItem>();
                 if (!IsPostBack)
                 {
-                    CheckItem _ = new CheckItem();
-                    _.Caption = ".pptx";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    CheckItem ciFormat = new CheckItem();
+                    ciFormat.Caption = ".pptx";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
 
-                    _ = new CheckItem();
-                    _.Caption = ".pptm";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    ciFormat = new CheckItem();
+                    ciFormat.Caption = ".pptm";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
                 }
                 cbList.AddGroup("<u>Microsoft PowerPoint</u>", glItems);
             }
@@ -226,15 +226,15 @@ namespace QuaviVan.ControlTemplates.QuaviVan
                 List<CheckItem> glItems = new List<CheckItem>();
                 if (!IsPostBack)
                 {
-                    CheckItem _ = new CheckItem();
-                    _.Caption = ".eml";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    CheckItem ciFormat = new CheckItem();
+                    ciFormat.Caption = ".eml";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
 
-                    _ = new CheckItem();
-                    _.Caption = ".msg";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    ciFormat = new CheckItem();
+                    ciFormat.Caption = ".msg";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
                 }
                 cbList.AddGroup("<u>Email</u>", glItems);
             }
@@ -244,20 +244,20 @@ namespace QuaviVan.ControlTemplates.QuaviVan
                 List<CheckItem> glItems = new List<CheckItem>();
                 if (!IsPostBack)
                 {
-                    CheckItem _ = new CheckItem();
-                    _.Caption = ".pdf";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    CheckItem ciFormat = new CheckItem();
+                    ciFormat.Caption = ".pdf";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
 
-                    _ = new CheckItem();
-                    _.Caption = ".eps";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    ciFormat = new CheckItem();
+                    ciFormat.Caption = ".eps";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
 
-                    _ = new CheckItem();
-                    _.Caption = ".ai";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    ciFormat = new CheckItem();
+                    ciFormat.Caption = ".ai";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
                 }
                 cbList.AddGroup("<u>" + "Adobe" + "</u>", glItems);
             }
@@ -265,10 +265,10 @@ namespace QuaviVan.ControlTemplates.QuaviVan
                 List<CheckItem> glItems = new List<CheckItem>();
                 if (!IsPostBack)
                 {
-                    CheckItem _ = new CheckItem();
-                    _.Caption = ".txt";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    CheckItem ciFormat = new CheckItem();
+                    ciFormat.Caption = ".txt";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
                 }
                 cbList.AddGroup("<u>" + "Text files" + "</u>", glItems);
             }
@@ -276,25 +276,25 @@ namespace QuaviVan.ControlTemplates.QuaviVan
                 List<CheckItem> glItems = new List<CheckItem>();
                 if (!IsPostBack)
                 {
-                    CheckItem _ = new CheckItem();
-                    _.Caption = ".aspx";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    CheckItem ciFormat = new CheckItem();
+                    ciFormat.Caption = ".aspx";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
 
-                    _ = new CheckItem();
-                    _.Caption = ".asp";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    ciFormat = new CheckItem();
+                    ciFormat.Caption = ".asp";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
 
-                    _ = new CheckItem();
-                    _.Caption = ".html";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    ciFormat = new CheckItem();
+                    ciFormat.Caption = ".html";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
 
-                    _ = new CheckItem();
-                    _.Caption = ".htm";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    ciFormat = new CheckItem();
+                    ciFormat.Caption = ".htm";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
                 }
                 // The red asterisks mark groups that have a footnote in the page markup.
                 cbList.AddGroup("<u>" + "Web Pages" + "</u>&nbsp;<font color='red'>*</font>", glItems);
@@ -304,10 +304,10 @@ namespace QuaviVan.ControlTemplates.QuaviVan
                 List<CheckItem> glItems = new List<CheckItem>();
                 if (!IsPostBack)
                 {
-                    CheckItem _ = new CheckItem();
-                    _.Caption = ".xml";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    CheckItem ciFormat = new CheckItem();
+                    ciFormat.Caption = ".xml";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
                 }
                 cbList.AddGroup("<u>" + "InfoPath web-enabled forms" + "</u>&nbsp;<font color='red'>*</font>", glItems);
             }
@@ -317,15 +317,15 @@ namespace QuaviVan.ControlTemplates.QuaviVan
                 List<CheckItem> glItems = new List<CheckItem>();
                 if (!IsPostBack)
                 {
-                    CheckItem _ = new CheckItem();
-                    _.Caption = ".dwg";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    CheckItem ciFormat = new CheckItem();
+                    ciFormat.Caption = ".dwg";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
 
-                    _ = new CheckItem();
-                    _.Caption = ".dxf";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    ciFormat = new CheckItem();
+                    ciFormat.Caption = ".dxf";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
                 }
                 cbList.AddGroup("<u>" + "CAD files" + "</u>&nbsp;<font color='red'>**</font>", glItems);
             }
@@ -334,30 +334,30 @@ namespace QuaviVan.ControlTemplates.QuaviVan
                 List<CheckItem> glItems = new List<CheckItem>();
                 if (!IsPostBack)
                 {
-                    CheckItem _ = new CheckItem();
-                    _.Caption = ".vsd";
-                    _.Checked = true;
-                    glItems.Add(_);
-                    _ = new CheckItem();
-                    _.Caption = ".vdx";
-                    _.Checked = true;
-                    glItems.Add(_);
-                    _ = new CheckItem();
-                    _.Caption = ".vss";
-                    _.Checked = true;
-                    glItems.Add(_);
-                    _ = new CheckItem();
-                    _.Caption = ".vst";
-                    _.Checked = true;
-                    glItems.Add(_);
-                    _ = new CheckItem();
-                    _.Caption = ".vtx";
-                    _.Checked = true;
-                    glItems.Add(_);
-                    _ = new CheckItem();
-                    _.Caption = ".vsx";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    CheckItem ciFormat = new CheckItem();
+                    ciFormat.Caption = ".vsd";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
+                    ciFormat = new CheckItem();
+                    ciFormat.Caption = ".vdx";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
+                    ciFormat = new CheckItem();
+                    ciFormat.Caption = ".vss";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
+                    ciFormat = new CheckItem();
+                    ciFormat.Caption = ".vst";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
+                    ciFormat = new CheckItem();
+                    ciFormat.Caption = ".vtx";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
+                    ciFormat = new CheckItem();
+                    ciFormat.Caption = ".vsx";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
                 }
                 cbList.AddGroup("<u>" + "Microsoft Visio" + "</u>&nbsp;<font color='red'>***</font>", glItems);
             }
@@ -366,60 +366,60 @@ namespace QuaviVan.ControlTemplates.QuaviVan
                 List<CheckItem> glItems = new List<CheckItem>();
                 if (!IsPostBack)
                 {
-                    CheckItem _ = new CheckItem();
-                    _.Caption = ".bmp";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    CheckItem ciFormat = new CheckItem();
+                    ciFormat.Caption = ".bmp";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
 
-                    _ = new CheckItem();
-                    _.Caption = ".emf";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    ciFormat = new CheckItem();
+                    ciFormat.Caption = ".emf";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
 
-                    _ = new CheckItem();
-                    _.Caption = ".exif";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    ciFormat = new CheckItem();
+                    ciFormat.Caption = ".exif";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
 
-                    _ = new CheckItem();
-                    _.Caption = ".gif";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    ciFormat = new CheckItem();
+                    ciFormat.Caption = ".gif";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
 
-                    _ = new CheckItem();
-                    _.Caption = ".ico";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    ciFormat = new CheckItem();
+                    ciFormat.Caption = ".ico";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
 
-                    _ = new CheckItem();
-                    _.Caption = ".jpg";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    ciFormat = new CheckItem();
+                    ciFormat.Caption = ".jpg";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
 
-                    _ = new CheckItem();
-                    _.Caption = ".jpeg";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    ciFormat = new CheckItem();
+                    ciFormat.Caption = ".jpeg";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
 
-                    _ = new CheckItem();
-                    _.Caption = ".png";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    ciFormat = new CheckItem();
+                    ciFormat.Caption = ".png";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
 
-                    _ = new CheckItem();
-                    _.Caption = ".tif";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    ciFormat = new CheckItem();
+                    ciFormat.Caption = ".tif";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
 
-                    _ = new CheckItem();
-                    _.Caption = ".tiff";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    ciFormat = new CheckItem();
+                    ciFormat.Caption = ".tiff";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
 
-                    _ = new CheckItem();
-                    _.Caption = ".wmf";
-                    _.Checked = true;
-                    glItems.Add(_);
+                    ciFormat = new CheckItem();
+                    ciFormat.Caption = ".wmf";
+                    ciFormat.Checked = true;
+                    glItems.Add(ciFormat);
                 }
                 cbList.AddGroup("<u>Image files</u>", glItems);
             }
@@ -562,7 +562,7 @@ namespace QuaviVan.ControlTemplates.QuaviVan
             try
             {
                 int sd = int.Parse(tbSize.Text);
-                args.IsValid = ((sd >= 400) && (sd <= 1200));
+                args.IsValid = ((sd >= 400) && (sd <= PreviewImageSettings.cn_maxImageSide));
             }
             catch
             {
@@ -591,7 +591,7 @@ namespace QuaviVan.ControlTemplates.QuaviVan
         {// Pages to be shown
             try
             {
-                int sd = int.Parse(tbPagesCount.Text);
+                int.Parse(tbPagesCount.Text);
             }
             catch
             {
