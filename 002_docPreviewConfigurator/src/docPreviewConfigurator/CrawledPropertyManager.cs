@@ -20,9 +20,8 @@ namespace docPreviewConfigurator
                 if (svc is SearchService)
                 {
                     SearchService sService = svc as SearchService;
-                    SPServiceApplication sSearchApp = sService.SearchApplications.FirstOrDefault();
-                    SearchServiceApplication sTrueSearchApp = sSearchApp as SearchServiceApplication;
-                    _schema = new Schema(sTrueSearchApp);
+                    SearchServiceApplication sSearchApp = sService.SearchApplications.FirstOrDefault() as SearchServiceApplication;
+                    _schema = new Schema(sSearchApp);
                     _crawledProperties = _schema.QueryCrawledProperties(string.Empty, 1000000, Guid.NewGuid(), string.Empty, true).Cast<CrawledProperty>();
                     break;
                 }
