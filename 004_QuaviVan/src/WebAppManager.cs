@@ -1824,7 +1824,7 @@ namespace QuaviVan
                 {
                     ShowInfo("Adding Site Column");
                     Guid id = Guid.NewGuid();
-                    // The doubled braces in the format string produce the literal "{}" for
+                    // The doubled braces in cn_fieldXML produce the literal "{}" for
                     // ClientSideComponentProperties.
                     string schemaXml = String.Format(globfunc.cn_fieldXML, id.ToString());
                     rootWeb.Fields.AddFieldAsXml(schemaXml);
